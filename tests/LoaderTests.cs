@@ -127,12 +127,15 @@ namespace Starstorm2PtBr.Tests
             Assert.Equal("dano 400%", Language.currentLanguage.GetLocalizedStringByToken(Host.Bandit));
         }
 
-        [Fact]
-        public void OnDestroyRemovesThePatchAndTheSubscriptions()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void OnDestroyRemovesThePatchAndTheSubscriptions(bool loaded)
         {
             using Host host = new Host();
             host.Write("pt-BR/ss2.json", "{\"strings\": {\"A\": \"um\"}}");
             host.Call("Awake");
+            if (loaded) RoR2Application.FinishLoading();
             Assert.True(Patched);
 
             host.Call("OnDestroy");
