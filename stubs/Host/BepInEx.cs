@@ -97,19 +97,11 @@ namespace BepInEx.Configuration
 
     public class ConfigFile
     {
-        private readonly Dictionary<string, object> entries = new Dictionary<string, object>();
-
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue)
         {
-            string name = section + "." + key;
-            if (!entries.TryGetValue(name, out object entry))
-            {
-                entry = new ConfigEntry<T>(this, defaultValue);
-                entries[name] = entry;
-            }
-            return (ConfigEntry<T>)entry;
+            return new ConfigEntry<T>(this, defaultValue);
         }
 
         internal void OnSettingChanged()
