@@ -23,7 +23,6 @@ namespace Starstorm2PtBr.Tests
         public const string Bandit = "SS2_BANDIT_TRANQ_GUN_DESC";
         public readonly string Folder = Directory.CreateTempSubdirectory().FullName;
         public readonly StringWriter Log = new StringWriter();
-        public readonly ConfigFile Items = new ConfigFile();
         public readonly ConfigEntry<int> Damage;
         public readonly FormatToken BanditToken;
         public Func<object> BanditValue;
@@ -40,8 +39,9 @@ namespace Starstorm2PtBr.Tests
             Language.currentLanguage = null;
             Chainloader.PluginInfos["com.TeamMoonstorm.MSU"] = new PluginInfo { Metadata = new BepInPlugin("com.TeamMoonstorm.MSU", "MSU", msu) };
             Chainloader.PluginInfos["com.TeamMoonstorm.Starstorm2"] = new PluginInfo { Metadata = new BepInPlugin("com.TeamMoonstorm.Starstorm2", "Starstorm 2", starstorm) };
-            Damage = Items.Bind("Bandit", "Damage", 250);
-            if (items) ConfigSystem._identifierToConfigFile["SS2.Items"] = Items;
+            ConfigFile itemsConfig = new ConfigFile();
+            Damage = itemsConfig.Bind("Bandit", "Damage", 250);
+            if (items) ConfigSystem._identifierToConfigFile["SS2.Items"] = itemsConfig;
             BanditValue = () => Damage.Value;
             BanditToken = new FormatToken(Bandit, 1, () => { Formatted++; return BanditValue(); });
             FormatTokenManager.FormatTokens.Add(BanditToken);
