@@ -62,8 +62,9 @@ namespace Torrenix.Starstorm2PtBr
                 "CreateFormattingDictionary", StaticMembers);
 
             // The patch applies only when MSU is exactly 2.6.3 and Starstorm 2 is 0.6.46, 0.6.48,
-            // 0.6.49 or 0.6.50; any other pair is left untouched.
+            // 0.6.49 or 0.6.50; any other pair, or no Starstorm 2 at all, is left untouched.
             if (createFormattingDictionary != null &&
+                Chainloader.PluginInfos.ContainsKey("com.TeamMoonstorm.Starstorm2") &&
                 Chainloader.PluginInfos["com.TeamMoonstorm.MSU"].Metadata.Version == new Version(2, 6, 3) &&
                 (Chainloader.PluginInfos["com.TeamMoonstorm.Starstorm2"].Metadata.Version == new Version(0, 6, 46) ||
                     Chainloader.PluginInfos["com.TeamMoonstorm.Starstorm2"].Metadata.Version == new Version(0, 6, 48) ||

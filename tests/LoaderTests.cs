@@ -38,7 +38,7 @@ namespace Starstorm2PtBr.Tests
             ConfigSystem._identifierToConfigFile.Clear();
             Language.currentLanguage = null;
             Chainloader.PluginInfos["com.TeamMoonstorm.MSU"] = new PluginInfo { Metadata = new BepInPlugin("com.TeamMoonstorm.MSU", "MSU", msu) };
-            Chainloader.PluginInfos["com.TeamMoonstorm.Starstorm2"] = new PluginInfo { Metadata = new BepInPlugin("com.TeamMoonstorm.Starstorm2", "Starstorm 2", starstorm) };
+            if (starstorm != null) Chainloader.PluginInfos["com.TeamMoonstorm.Starstorm2"] = new PluginInfo { Metadata = new BepInPlugin("com.TeamMoonstorm.Starstorm2", "Starstorm 2", starstorm) };
             ConfigFile itemsConfig = new ConfigFile();
             Damage = itemsConfig.Bind("Bandit", "Damage", 250);
             if (items) ConfigSystem._identifierToConfigFile["SS2.Items"] = itemsConfig;
@@ -210,13 +210,17 @@ namespace Starstorm2PtBr.Tests
         [Theory]
         [InlineData("2.6.4", "0.6.50")]
         [InlineData("2.6.3", "0.6.47")]
-        public void ThePatchIsLeftOffForOtherVersions(string msu, string starstorm)
+        [InlineData("2.6.3", null)]
+        public void ThePatchIsLeftOffForOtherVersionsButTextsStillRefresh(string msu, string starstorm)
         {
             using Host host = new Host(msu, starstorm);
             host.Start();
+            host.Damage.Value = 300;
+            host.Call("LateUpdate");
 
             Assert.False(Patched);
             Assert.Equal(1, host.BanditToken.formattingIndex);
+            Assert.Equal(1, host.Formatted);
         }
 
         [Fact]
