@@ -154,7 +154,7 @@ namespace Torrenix.Starstorm2PtBr
                     return;
                 }
 
-                FieldInfo rawTokenDataField = loaderType.GetField("_languageNameToRawTokenData", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                FieldInfo rawTokenDataField = loaderType.GetField("_languageNameToRawTokenData", StaticMembers);
                 if (rawTokenDataField == null)
                 {
                     Logger.LogError("MSU.LanguageFileLoader._languageNameToRawTokenData field not found.");

@@ -222,8 +222,7 @@ namespace Torrenix.Starstorm2PtBr
                 }
 
                 FieldInfo rawTokenDataField = loaderType.GetField(
-                    "_languageNameToRawTokenData",
-                    BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
+                    "_languageNameToRawTokenData", StaticMembers);
 
                 if (rawTokenDataField == null)
                 {
