@@ -187,8 +187,7 @@ namespace Torrenix.Starstorm2PtBr
                 int parsedFiles = 0;
                 foreach (string file in jsonFiles)
                 {
-                    string jsonText = File.ReadAllText(file, System.Text.Encoding.UTF8);
-                    JSONNode node = JSON.Parse(jsonText);
+                    JSONNode node = JSON.Parse(File.ReadAllText(file, System.Text.Encoding.UTF8));
                     if (node == null)
                     {
                         Logger.LogWarning("Failed to parse JSON file: " + Path.GetFileName(file));
@@ -204,11 +203,9 @@ namespace Torrenix.Starstorm2PtBr
 
                     parsedFiles++;
 
-                    IEnumerable<string> keys = stringsNode.Keys;
-                    foreach (string key in keys)
+                    foreach (string key in stringsNode.Keys)
                     {
-                        string value = stringsNode[key].Value;
-                        languageTokens[key] = value;
+                        languageTokens[key] = stringsNode[key].Value;
                         // Overwrites are counted too, so the total can exceed the number of
                         // distinct keys.
                         added++;
